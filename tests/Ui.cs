@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using CountyControl;
@@ -38,7 +39,17 @@ static class Ui
         {
             try { body(); }
             catch (Exception e) { failure = e; }
-            finally { foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose(); }
+            finally
+            {
+                // The forms go, and with them the main window's tray icon, which would otherwise be
+                // finalized after the X connection has closed.
+                foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    foreach (var tray in f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(x => x.FieldType == typeof(NotifyIcon)))
+                        ((NotifyIcon)tray.GetValue(f)).Dispose();
+                    f.Dispose();
+                }
+            }
         }));
         if (failure != null) throw new Exception(failure.Message, failure);
     }
