@@ -144,8 +144,8 @@ namespace CountyControl
         public void Show(string guild)
         {
             var url = guild == null
-                ? "https://cc.taltevia.dev/dashboard/"
-                : "https://cc.taltevia.dev/dashboard/#/g/" + guild + "/mdt";
+                ? MainForm.SiteUrl + "/dashboard/"
+                : MainForm.SiteUrl + "/dashboard/#/g/" + guild + "/mdt";
             // Navigation happens only when the page differs from the last one shown, so reopening
             // the same guild keeps its state; before WebView2 is ready nothing is navigated and
             // shown stays unset.
