@@ -34,6 +34,7 @@ namespace CountyControl
         /// </summary>
         public int PanicKey { get; set; }
 
+        [ScriptIgnore]
         public Rectangle? Bounds
         {
             // Rectangles are stored as [x, y, width, height] arrays; any other length reads as no
@@ -42,6 +43,7 @@ namespace CountyControl
             set { var r = value; Window = r == null ? null : new[] { r.Value.X, r.Value.Y, r.Value.Width, r.Value.Height }; }
         }
 
+        [ScriptIgnore]
         public Rectangle? OverlayBounds
         {
             get { var o = Overlay; return o != null && o.Length == 4 ? new Rectangle(o[0], o[1], o[2], o[3]) : (Rectangle?)null; }
