@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -41,12 +42,13 @@ static class Ui
             catch (Exception e) { failure = e; }
             finally
             {
-                // The forms go, and with them the main window's tray icon, which would otherwise be
-                // finalized after the X connection has closed.
+                // The forms close as the app closes them (the main window's key hook goes with it), and
+                // the tray icon goes too, which would otherwise be finalized after X has gone.
                 foreach (var f in Application.OpenForms.Cast<Form>().ToList())
                 {
                     foreach (var tray in f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(x => x.FieldType == typeof(NotifyIcon)))
                         ((NotifyIcon)tray.GetValue(f)).Dispose();
+                    f.Close();
                     f.Dispose();
                 }
             }
@@ -86,4 +88,12 @@ static class Ui
     }
 
     public static CoreWebView2 Page(Control form) => form.Controls.OfType<WebView2>().Single().CoreWebView2;
+
+    public static OverlayForm? Overlay => Application.OpenForms.OfType<OverlayForm>().FirstOrDefault();
+
+    /// <summary>Runs xdotool on the display: keys pressed and clicks made as a user makes them.</summary>
+    public static void Xdo(string args) => Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false })!.WaitForExit();
+
+    /// <summary>Runs the action from the UI thread's message loop, so also inside a modal dialog.</summary>
+    public static void Later(Action action) => post.BeginInvoke(action);
 }

@@ -3,6 +3,7 @@
    libdwmapi.so beside the exe; Mono finds them there for the program's own DllImports.
    Only the calls the program makes. The low-level keyboard hook is fed from the X display's
    raw key events (XInput2), which arrive whichever window has the focus. */
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -65,9 +66,12 @@ static uint32_t virtual_key(Display *d, int keycode)
 static void *deliver(void *arg)
 {
     hook *h = arg;
+    struct pollfd wait = { ConnectionNumber(h->display), POLLIN, 0 };
     while (h->active)
     {
         XEvent ev;
+        // A tenth of a second at most between looks at active, so an unhooked thread ends soon.
+        if (!XPending(h->display)) { poll(&wait, 1, 100); continue; }
         XNextEvent(h->display, &ev);
         if (ev.xcookie.type != GenericEvent || ev.xcookie.extension != h->opcode || !XGetEventData(h->display, &ev.xcookie)) continue;
         XIRawEvent *raw = ev.xcookie.data;
@@ -106,7 +110,7 @@ void *SetWindowsHookEx(int id, hook_proc proc, void *module, unsigned thread)
     return h;
 }
 
-/* Stops delivering; the thread ends at its next event. */
+/* Stops delivering; the thread ends within a tenth of a second. */
 int UnhookWindowsHookEx(void *h) { ((hook *)h)->active = 0; return 1; }
 intptr_t CallNextHookEx(void *hook, int code, intptr_t w, intptr_t l) { return 0; }
 
