@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -92,7 +93,29 @@ static class Ui
     public static OverlayForm? Overlay => Application.OpenForms.OfType<OverlayForm>().FirstOrDefault();
 
     /// <summary>Runs xdotool on the display: keys pressed and clicks made as a user makes them.</summary>
-    public static void Xdo(string args) => Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false })!.WaitForExit();
+    /// The UI thread keeps pumping meanwhile, as a user's app does.
+    public static void Xdo(string args)
+    {
+        var xdotool = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false })!;
+        Until(() => xdotool.HasExited);
+    }
+
+    /// <summary>Opens the tray menu as a user does and clicks the item at the end of the path.</summary>
+    public static void Tray(Form form, params string[] path)
+    {
+        var icon = (NotifyIcon)form.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Single(x => x.FieldType == typeof(NotifyIcon)).GetValue(form);
+        var menu = icon.ContextMenuStrip;
+        menu.Show(Point.Empty);
+        var items = menu.Items;
+        ToolStripItem item = null!;
+        foreach (var name in path)
+        {
+            item = items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(name));
+            items = (item as ToolStripMenuItem)?.DropDownItems!;
+        }
+        menu.Close();
+        item.PerformClick();
+    }
 
     /// <summary>Runs the action from the UI thread's message loop, so also inside a modal dialog.</summary>
     public static void Later(Action action) => post.BeginInvoke(action);
