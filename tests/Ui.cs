@@ -47,8 +47,7 @@ static class Ui
                 // the tray icon goes too, which would otherwise be finalized after X has gone.
                 foreach (var f in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    foreach (var tray in f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(x => x.FieldType == typeof(NotifyIcon)))
-                        ((NotifyIcon)tray.GetValue(f)).Dispose();
+                    TrayIcon(f)?.Dispose();
                     f.Close();
                     f.Dispose();
                 }
@@ -92,19 +91,23 @@ static class Ui
 
     public static OverlayForm? Overlay => Application.OpenForms.OfType<OverlayForm>().FirstOrDefault();
 
-    /// <summary>Runs xdotool on the display: keys pressed and clicks made as a user makes them.</summary>
-    /// The UI thread keeps pumping meanwhile, as a user's app does.
+    /// <summary>
+    /// Runs xdotool on the display: keys pressed and clicks made as a user makes them, while the UI
+    /// thread keeps pumping, as a user's app does.
+    /// </summary>
     public static void Xdo(string args)
     {
         var xdotool = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false })!;
         Until(() => xdotool.HasExited);
     }
 
+    static NotifyIcon? TrayIcon(Form form) => (NotifyIcon?)form.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+        .FirstOrDefault(x => x.FieldType == typeof(NotifyIcon))?.GetValue(form);
+
     /// <summary>Opens the tray menu as a user does and clicks the item at the end of the path.</summary>
     public static void Tray(Form form, params string[] path)
     {
-        var icon = (NotifyIcon)form.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Single(x => x.FieldType == typeof(NotifyIcon)).GetValue(form);
-        var menu = icon.ContextMenuStrip;
+        var menu = TrayIcon(form)!.ContextMenuStrip;
         menu.Show(Point.Empty);
         var items = menu.Items;
         ToolStripItem item = null!;
