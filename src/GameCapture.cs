@@ -8,8 +8,9 @@ using System.Windows.Forms;
 namespace CountyControl;
 
 /// <summary>
-/// Bodycam source: grabs the primary screen, where the game runs, five times a second on a thread
-/// of its own, scales it to 960 pixels wide and hands each frame on as a base64 JPEG.
+/// Bodycam source: grabs the primary screen, where the game runs, on a thread of its own, scales it
+/// to 960 pixels wide and hands each frame on as a base64 JPEG, pausing a fifth of a second between
+/// frames.
 /// </summary>
 sealed class GameCapture : IDisposable
 {
