@@ -332,8 +332,10 @@ sealed class MainForm : Form
         var menu = new ContextMenuStrip();
         // The menu is rebuilt each time it opens, so key names and the checked opacity stay
         // current.
-        menu.Opening += (_, _) =>
+        menu.Opening += (_, e) =>
         {
+            // An empty strip starts its opening cancelled; the items come just below.
+            e.Cancel = false;
             menu.Items.Clear();
             menu.Items.Add("Open County Control", null, (_, _) => ShowMain());
             menu.Items.Add("MDT overlay (" + Settings.KeyName(settings.OverlayKey) + ")", null,

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -108,6 +109,10 @@ static class Ui
     public static void Tray(Form form, params string[] path)
     {
         var menu = TrayIcon(form)!.ContextMenuStrip;
+        // .NET Framework starts Opening cancelled while the strip is empty, which Mono does not.
+        var opening = new CancelEventArgs(menu.Items.Count == 0);
+        typeof(ToolStripDropDown).GetMethod("OnOpening", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(menu, new object[] { opening });
+        Assert.False(opening.Cancel, "the menu did not open");
         menu.Show(Point.Empty);
         var items = menu.Items;
         ToolStripItem item = null!;
