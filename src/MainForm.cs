@@ -178,7 +178,7 @@ sealed class MainForm : Form
     async Task InitAsync()
     {
         try { await Prepare(web); }
-        catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+        catch (WebView2RuntimeNotFoundException)
         {
             if (MessageBox.Show(this, "County Control needs Microsoft Edge WebView2, which comes with Windows 11 and most Windows 10 PCs. Open the download page?",
                 "County Control", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace CountyControl
@@ -172,14 +171,14 @@ namespace CountyControl
             // in the URL itself). Read it before the single-instance check decides what to do.
             string message = args.FirstOrDefault(a => a.StartsWith("countycontrol:", StringComparison.OrdinalIgnoreCase));
 
-            using (var mutex = new System.Threading.Mutex(true, "info.taltevia.countycontrol.single." + Environment.UserName, out bool created))
+            using (var mutex = new Mutex(true, "info.taltevia.countycontrol.single." + Environment.UserName, out bool created))
             {
                 // A later launch only hands its link, or an empty string, to the running copy and
                 // exits.
                 if (!created) { Forward(message ?? ""); return; }
                 // This named mutex is held for the whole run so an installer can detect that the
                 // app is open.
-                using (new System.Threading.Mutex(false, InstallerMutex))
+                using (new Mutex(false, InstallerMutex))
                 {
                     RegisterProtocol();
                     Application.EnableVisualStyles();
