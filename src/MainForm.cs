@@ -273,7 +273,7 @@ sealed class MainForm : Form
                         try { from.PostWebMessageAsJson(ser.Serialize(new { detail })); } catch { }
                     });
                     capture = new GameCapture(b64 => Send(new { type = "frame", data = b64 }),
-                        msg2 => { capture = null; Send(new { type = "bodycam-error", message = msg2 }); });
+                        error => { capture = null; Send(new { type = "bodycam-error", message = error }); });
                     capture.Start();
                 }
                 break;

@@ -40,14 +40,14 @@ namespace CountyControl
             // Rectangles are stored as [x, y, width, height] arrays; any other length reads as no
             // saved bounds.
             get { var w = Window; return w != null && w.Length == 4 ? new Rectangle(w[0], w[1], w[2], w[3]) : (Rectangle?)null; }
-            set { var r = value; Window = r == null ? null : new[] { r.Value.X, r.Value.Y, r.Value.Width, r.Value.Height }; }
+            set { Window = value == null ? null : new[] { value.Value.X, value.Value.Y, value.Value.Width, value.Value.Height }; }
         }
 
         [ScriptIgnore]
         public Rectangle? OverlayBounds
         {
             get { var o = Overlay; return o != null && o.Length == 4 ? new Rectangle(o[0], o[1], o[2], o[3]) : (Rectangle?)null; }
-            set { var r = value; Overlay = r == null ? null : new[] { r.Value.X, r.Value.Y, r.Value.Width, r.Value.Height }; }
+            set { Overlay = value == null ? null : new[] { value.Value.X, value.Value.Y, value.Value.Width, value.Value.Height }; }
         }
 
         public static Settings Load()
